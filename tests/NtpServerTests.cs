@@ -12,7 +12,7 @@ namespace Tempora.Tests
     {
         private static readonly DateTime Epoch = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-        // A 48-byte request with the given version and mode and the given transmit timestamp bytes.
+        // A 48-byte request with the given version and mode, transmitted at 0xE80000nn.5 s since 1900.
         private static byte[] Request(int version, NtpPacketMode mode, byte transmitSeconds)
         {
             var bytes = new byte[48];
