@@ -73,7 +73,7 @@ namespace Tempora
                     : (int)originPacket.Mode;
             // First byte packs LI into bits 7-6, the version into bits 5-3 and the mode into bits
             // 2-0; the version is echoed so the client reads the reply in its own version.
-            bytes.Add((byte)((li << 6) | (vn << 3) | (int)mode));
+            bytes.Add((byte)((li << 6) | (vn << 3) | mode));
 
             // Stratum = 4, PullInterval = 4, Precision = 2^-5s
             bytes.Add(4);
