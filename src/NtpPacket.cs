@@ -256,10 +256,10 @@ namespace Tempora
             uint seconds = (uint)timeSpan.TotalSeconds;
             var secondsData = BitConverter.GetBytes(seconds);
 
-            var seconds2 = origin.AddSeconds(seconds);
+            var wholeSecondTime = origin.AddSeconds(seconds);
             // Fraction is the part of a second past the whole-second mark, scaled by 2^32; for 0.5
             // s it is 2147483648. The clamp keeps rounding from going below zero.
-            uint fraction = (uint)Math.Min(Math.Max((time.Ticks - seconds2.Ticks) / (double)TimeSpan.TicksPerSecond * Math.Pow(2, 32), 0), Math.Pow(2, 32));
+            uint fraction = (uint)Math.Min(Math.Max((time.Ticks - wholeSecondTime.Ticks) / (double)TimeSpan.TicksPerSecond * Math.Pow(2, 32), 0), Math.Pow(2, 32));
             var fractionData = BitConverter.GetBytes(fraction);
 
             return new byte[] {
