@@ -75,7 +75,7 @@ namespace Tempora
             // 2-0; the version is echoed so the client reads the reply in its own version.
             bytes.Add((byte)((li << 6) | (vn << 3) | mode));
 
-            // Stratum = 4, PullInterval = 4, Precision = 2^-5s
+            // Stratum = 4, PollInterval = 4, Precision = 2^-5s
             bytes.Add(4);
             bytes.Add(4);
             // Precision is a signed power-of-two exponent stored in one byte; -5 means 2^-5 s,
@@ -128,7 +128,7 @@ namespace Tempora
             packet.Stratum          = (NtpPacketStratum)bytes[1];
             // Interval byte is a power-of-two exponent in seconds: 4 gives 16 s. Large exponents
             // overflow the int cast.
-            packet.PullInterval     = new TimeSpan(0, 0, 0, (int)Math.Pow(2, bytes[2]));
+            packet.PollInterval     = new TimeSpan(0, 0, 0, (int)Math.Pow(2, bytes[2]));
             packet.Precision        = TimeSpan.Zero; // not implemented
             packet.RootDelay        = BitConverter.ToInt32(                                        new byte[] { bytes[7], bytes[6], bytes[5], bytes[4] }, 0);
             packet.RootDispersion   = BitConverter.ToInt32(                                       new byte[] { bytes[11], bytes[10], bytes[9], bytes[8] }, 0);
@@ -164,7 +164,7 @@ namespace Tempora
             private set;
         }
 
-        public TimeSpan PullInterval
+        public TimeSpan PollInterval
         {
             get;
             private set;

@@ -108,7 +108,7 @@ namespace Tempora.Tests
             Assert.Equal(4, packet.VersionNumber);
             Assert.Equal(NtpPacketMode.Client, packet.Mode);
             Assert.Equal(NtpPacketStratum.SecondaryReference1, packet.Stratum);
-            Assert.Equal(TimeSpan.FromSeconds(16), packet.PullInterval);
+            Assert.Equal(TimeSpan.FromSeconds(16), packet.PollInterval);
             Assert.Equal(1000, packet.RootDelay);
             Assert.Equal(10000, packet.RootDispersion);
             Assert.Equal(Epoch.AddSeconds(0xE8000001).AddMilliseconds(500), packet.TransmitTimestamp);
