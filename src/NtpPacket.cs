@@ -62,7 +62,7 @@ namespace Tempora
             var bytes = new List<byte>();
 
             // LI = 0, VN = version of the origin packet, Mode = Server
-            byte li = 0;
+            byte li = (byte)NtpPacketLeapIndicator.None;
             int vn = originPacket.VersionNumber;
             // Client and symmetric-active requests get a server-mode reply; any other mode is
             // echoed back unchanged.
@@ -76,7 +76,7 @@ namespace Tempora
             bytes.Add((byte)((li << 6) | (vn << 3) | mode));
 
             // Stratum = 4, PollInterval = 4, Precision = 2^-5s
-            bytes.Add(4);
+            bytes.Add((byte)NtpPacketStratum.SecondaryReference3);
             bytes.Add(4);
             // Precision is a signed power-of-two exponent stored in one byte; -5 means 2^-5 s,
             // 31.25 ms.
